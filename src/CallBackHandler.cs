@@ -105,7 +105,7 @@ namespace CECallbacks
                     request.Timeout = TimeSpan.FromSeconds(30);
 
                     // Create client with appropriate scheme-specific configuration
-                    var client = CreateRestClient(callbackUri);
+                    using var client = CreateRestClient(callbackUri);
                     
                     // For HTTPS, apply additional configuration if needed
                     if (callbackUri.Scheme == Uri.UriSchemeHttps)
