@@ -60,7 +60,7 @@ namespace CECallbacks
             }
 
             int attempt = 0;
-            string stateAsString;
+            string details;
 
 
             switch (state)
@@ -68,15 +68,15 @@ namespace CECallbacks
                 case CallbackStates.ZoneMap:
                     // The details link depends on the state: zone selection points at the portal
                     // and results at the API download route.
-                    stateAsString = new Uri(Global.PortalBaseUrl,$"zoneselection/{processId}").ToString();
+                    details = new Uri(Global.PortalBaseUrl,$"zoneselection/{processId}").ToString();
                     break;
                 case CallbackStates.Results:
-                    stateAsString = new Uri(Global.ApiBaseUrl, $"processes/{processId}/download").ToString();
+                    details = new Uri(Global.ApiBaseUrl, $"processes/{processId}/download").ToString();
                     break;
                 default:
                     // Other states send an empty details string while still sending the state
                     // name.
-                    stateAsString = "";
+                    details = "";
                     break;
             }
 
@@ -93,7 +93,7 @@ namespace CECallbacks
                     {
                         processId,
                         state=state.ToString(),
-                        details = stateAsString
+                        details
                     });
 
                     // Report notification attempt with scheme info
